@@ -586,8 +586,8 @@ namespace Jaldaren
 
 			Jaldaren.IO.DirectoryTraverser dt = new Jaldaren.IO.DirectoryTraverser( null, fileVisitor );
 
-			// An empty pattern makes Directory.GetDirectories return nothing, which limits the
-			// walk to the base directory.
+			// An empty pattern makes the traverser list no subdirectories, which limits the walk
+			// to the base directory.
 			string subdirPattern = s_options.DoRecursion ? "*" : String.Empty;
 			dt.TraverseBreadthFirst( s_options.BaseDirectory, s_options.FilePattern, subdirPattern );
 

@@ -115,7 +115,7 @@ namespace Jaldaren.IO
 
 				// An empty directory pattern yields no subdirectories, which is how the caller
 				// turns recursion off.
-				List<string> subdirs = new List<string>(
+				List<string> subdirs = new List<string>( String.Empty == directoryPattern ? new string[0] :
 					Directory.GetDirectories( baseDirectory, directoryPattern ) );
 
 				if( this.excludeDirectories != null )
@@ -174,7 +174,7 @@ namespace Jaldaren.IO
 					this.onDirectory( baseDirectory );
 				}
 
-				List<string> subdirs = new List<string>(
+				List<string> subdirs = new List<string>( String.Empty == directoryPattern ? new string[0] :
 					Directory.GetDirectories( baseDirectory, directoryPattern ) );
 
 				if( this.excludeDirectories != null )
