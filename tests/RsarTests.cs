@@ -33,7 +33,7 @@ namespace Jaldaren.Tests
 			Directory.Delete( this.m_root, true );
 		}
 
-		private string Run( params string[] args )
+		private static string Capture( Action action )
 		{
 			TextWriter oldOut = Console.Out, oldError = Console.Error;
 			StringWriter output = new StringWriter();
@@ -41,7 +41,7 @@ namespace Jaldaren.Tests
 			Console.SetError( output );
 			try
 			{
-				this.m_exitCode = Global.Main( args );
+				action();
 			}
 			finally
 			{
@@ -49,6 +49,11 @@ namespace Jaldaren.Tests
 				Console.SetError( oldError );
 			}
 			return output.ToString();
+		}
+
+		private string Run( params string[] args )
+		{
+			return Capture( delegate { this.m_exitCode = Global.Main( args ); } );
 		}
 
 		private static string Totals( int found, int files, int searched )
@@ -206,18 +211,7 @@ namespace Jaldaren.Tests
 			FileVisitor visitor = new FileVisitor();
 			visitor.UserRegex = new Regex( pattern, RegexOptions.Multiline );
 			visitor.OutputWidth = width;
-			TextWriter oldOut = Console.Out;
-			StringWriter output = new StringWriter();
-			Console.SetOut( output );
-			try
-			{
-				visitor.VisitFile( "v.txt" );
-			}
-			finally
-			{
-				Console.SetOut( oldOut );
-			}
-			return output.ToString();
+			return Capture( delegate { visitor.VisitFile( "v.txt" ); } );
 		}
 
 		[Fact]
