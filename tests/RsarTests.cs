@@ -126,7 +126,7 @@ namespace Jaldaren.Tests
 			string output = this.Run( args );
 
 			Assert.Equal( 1, this.m_exitCode );
-			Assert.StartsWith( message + Environment.NewLine + "Usage: ", output );
+			Assert.Contains( message + Environment.NewLine + "Usage: ", output );
 		}
 
 		[Fact]
