@@ -143,10 +143,12 @@ namespace Jaldaren
                     }
                 }
             }
-            catch(IOException IOException)
+            // A read-only file opened for replacement throws UnauthorizedAccessException, which
+            // is reported here too so the rest of its directory is still searched.
+            catch(Exception ex) when(ex is IOException || ex is UnauthorizedAccessException)
             {
                 SafeConsoleColorSetter.SetColor(ConsoleColor.Yellow);
-                Console.Error.WriteLine(IOException.Message);
+                Console.Error.WriteLine(ex.Message);
                 SafeConsoleColorSetter.ResetColor();
             }
         }

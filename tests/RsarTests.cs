@@ -109,12 +109,19 @@ namespace Jaldaren.Tests
 		public void ReplacementRewritesOnlyMatchingFiles()
 		{
 			File.WriteAllText( "r.txt", "key=Foo1;" );
+			File.WriteAllText( Path.Combine( "sub", "r.txt" ), "Foo2" );
+			// A file that even root can't open for writing must not stop the rest of the walk.
+			File.WriteAllText( "locked.txt", "Foo3" );
+			Process.Start( "chattr", "+i locked.txt" ).WaitForExit();
 			byte[] untouched = File.ReadAllBytes( "a.txt" );
 
-			this.Run( "*.txt", @"Foo(\d)", "/r=Bar$1$1" );
+			this.Run( "*.txt", @"Foo(\d)", "/r=Bar$1$1", "/s" );
+			Process.Start( "chattr", "-i locked.txt" ).WaitForExit();
 
 			Assert.Equal( 0, this.m_exitCode );
 			Assert.Equal( "key=Bar11;", File.ReadAllText( "r.txt" ) );
+			Assert.Equal( "Bar22", File.ReadAllText( Path.Combine( "sub", "r.txt" ) ) );
+			Assert.Equal( "Foo3", File.ReadAllText( "locked.txt" ) );
 			Assert.Equal( untouched, File.ReadAllBytes( "a.txt" ) );
 		}
 
