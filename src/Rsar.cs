@@ -67,7 +67,8 @@ namespace Jaldaren
 				}
 				else if( m.Groups["switch"].Value != String.Empty )
 				{
-					switch( m.Groups["switch"].Value[0] )
+					// The regex accepts upper-case switches too, so the letter is lowered first.
+					switch( Char.ToLowerInvariant( m.Groups["switch"].Value[0] ) )
 					{
 					case 's':
 						// A trailing "-" turns the option off; a bare switch or a trailing "+"
@@ -561,13 +562,15 @@ namespace Jaldaren
 			Console.WriteLine( ")" );
 
 			// Expands the shorthand tokens into plain regex before compiling, so they are never
-			// seen by the regex engine itself.
+			// seen by the regex engine itself. "::" stands for a literal colon, so it is set aside
+			// until the tokens are expanded and "::i" stays a plain ":i".
 			if( s_options.RegexMimicVS )
 			{
-				s_options.RegexPattern = s_options.RegexPattern.Replace( "::", ":" );
+				s_options.RegexPattern = s_options.RegexPattern.Replace( "::", "\0" );
 				s_options.RegexPattern = s_options.RegexPattern.Replace( ":i", @"(\b[_a-zA-Z][_a-zA-Z0-9]*\b)" );
 				s_options.RegexPattern = s_options.RegexPattern.Replace( ":n", @"(\b[0-9]+(\.[0-9]+)?([Ee](\+|-)?[0-9]+)?\b)" );
 				s_options.RegexPattern = s_options.RegexPattern.Replace( ":q", @"((@""(""""|[^""])*"")|(""(\\.|[^""\\])*""))" );
+				s_options.RegexPattern = s_options.RegexPattern.Replace( "\0", ":" );
 			}
 
 			// Multiline is always on, so ^ and $ match at each line break within a file rather
