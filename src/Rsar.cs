@@ -171,11 +171,11 @@ namespace Jaldaren
 		#region isolated storage methods
 		private void InitializeFromIsolatedStorage()
 		{
-			using( IsolatedStorageFile foo = IsolatedStorageFile.GetUserStoreForAssembly() )
+			using( IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForAssembly() )
 			{
 				// OpenOrCreate leaves an empty file on first run; loading it then throws and the
 				// catch keeps the existing values.
-				using( IsolatedStorageFileStream strm = new IsolatedStorageFileStream( "RsarUserSettings.xml", FileMode.OpenOrCreate, foo ) )
+				using( IsolatedStorageFileStream strm = new IsolatedStorageFileStream( "RsarUserSettings.xml", FileMode.OpenOrCreate, store ) )
 				{
 					XmlDocument doc = new XmlDocument();
 					// A null resolver keeps the loader from fetching any external DTD or entity.
@@ -196,11 +196,11 @@ namespace Jaldaren
 		}
 		private void PersistToIsolatedStorage()
 		{
-			using( IsolatedStorageFile foo = IsolatedStorageFile.GetUserStoreForAssembly() )
+			using( IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForAssembly() )
 			{
 				// Create truncates any previous file, so only the latest two entries are ever
 				// kept.
-				using( IsolatedStorageFileStream strm = new IsolatedStorageFileStream( "RsarUserSettings.xml", FileMode.Create, foo ) )
+				using( IsolatedStorageFileStream strm = new IsolatedStorageFileStream( "RsarUserSettings.xml", FileMode.Create, store ) )
 				{
 					XmlTextWriter wr = new XmlTextWriter( strm, System.Text.Encoding.Default );
 
