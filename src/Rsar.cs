@@ -575,14 +575,14 @@ namespace Jaldaren
 
 			// Multiline is always on, so ^ and $ match at each line break within a file rather
 			// than only at its ends.
-			RegexOptions options2 = RegexOptions.Multiline | RegexOptions.Compiled;
+			RegexOptions regexOptions = RegexOptions.Multiline | RegexOptions.Compiled;
 			if( s_options.RegexIgnoreCase )
-				options2 |= RegexOptions.IgnoreCase;
+				regexOptions |= RegexOptions.IgnoreCase;
 			if( s_options.RegexSingleline )
-				options2 |= RegexOptions.Singleline;
+				regexOptions |= RegexOptions.Singleline;
 
 			FileVisitor crawler = new FileVisitor();
-			crawler.UserRegex = new Regex( s_options.RegexPattern, options2 );
+			crawler.UserRegex = new Regex( s_options.RegexPattern, regexOptions );
 			crawler.ReplacementText = s_options.ReplacementText;
 			crawler.OutputWidth = s_options.OutputWidth;
 			Jaldaren.IO.DirectoryTraverser.FileVisitor fileVisitor = new Jaldaren.IO.DirectoryTraverser.FileVisitor( crawler.VisitFile );
