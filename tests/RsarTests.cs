@@ -61,7 +61,7 @@ namespace Jaldaren.Tests
 			return String.Format( "Total found: {0}    Matching files: {1}    Total files searched: {2}", found, files, searched );
 		}
 
-		#region jobs
+		#region runs through Global.Main
 		[Fact]
 		public void SearchPrintsMatchesAndTotalsWithoutEnteringSubfolders()
 		{
@@ -191,7 +191,7 @@ namespace Jaldaren.Tests
 		}
 		#endregion
 
-		#region rules
+		#region parsing and excerpts
 		[Fact]
 		public void ParseSplitsFilespecReadsSignsAndFillsDefaults()
 		{
